@@ -1,0 +1,58 @@
+using System.Linq;
+
+namespace USB_PCLink {
+    /// <summary>
+    /// This struct contains the values of a single report from the device.
+    /// </summary>
+    public struct USB_PCLink_Controller {
+        private byte Start;
+
+        private byte Command;
+
+        private byte Lsb;
+
+        private byte Msb;
+
+        private byte Checksum;
+
+        private bool valid;
+
+        /// <summary>
+        /// Only this constructor sets valid to true, so every constructed instance is valid
+        /// whatever its bytes are.
+        /// </summary>
+        public USB_PCLink_Controller(byte first, byte second, byte third, byte forth, byte fith) {
+            Start = first;
+            Command = second;
+            Lsb = third;
+            Msb = forth;
+            Checksum = fith;
+
+            valid = true;
+        }
+
+        public byte getStart {
+            get { return Start;  }
+        }
+        public byte getCommand {
+            get { return Command; }
+        }
+        public byte getLSB {
+            get { return Lsb; }
+        }
+        public byte getMSB {
+            get { return Msb; }
+        }
+        public byte getChecksum {
+            get { return Checksum; }
+        }
+
+        /// <summary>
+        /// Reports whether this value came from the five-byte constructor, not whether the checksum
+        /// matches.
+        /// </summary>
+        public bool IsValid {
+            get { return valid;}
+        }
+    };
+}
