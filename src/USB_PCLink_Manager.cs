@@ -45,9 +45,7 @@ namespace USB_PCLink {
         /// </summary>
         /// <returns>Whether the USB Raw HID was successfully opened.</returns>
         public bool OpenDevice() {
-            // Only the vendor id is matched, so the first device from this vendor is opened;
-            // productid is not checked.
-            device = HidDevices.Enumerate(vendorid).FirstOrDefault();
+            device = HidDevices.Enumerate(vendorid, productid).FirstOrDefault();
 
             if (device != null) {
                 connectedToDriver = true;
@@ -55,8 +53,6 @@ namespace USB_PCLink {
                 device.Inserted += DeviceAttachedHandler;
                 device.Removed += DeviceRemovedHandler;
                 device.MonitorDeviceEvents = true;
-                // The background loop drains SendQueue once and then ends, so commands queued
-                // after it finishes are only sent if it is started again.
                 Task.Factory.StartNew(() => doUSB_Reader());
                 return true;
             }
@@ -118,7 +114,7 @@ namespace USB_PCLink {
         }
 
         private void doUSB_Reader() {
-            while (SendQueue.Count > 0) {
+            while (connectedToDriver) {
                 if (SendQueue.Count > 0) {
                     byte[] data = SendQueue.Dequeue();
                     SendCommand(data);
