@@ -22,6 +22,7 @@ namespace USB_PCLink {
         private bool connectedToDriver;
         private bool disposed;
         private bool attached;
+        private bool reading;
         public Queue<byte[]> RecieveQueue;
         public Queue<byte[]> SendQueue;
 
@@ -49,6 +50,7 @@ namespace USB_PCLink {
 
             if (device != null) {
                 connectedToDriver = true;
+                attached = true;
                 device.OpenDevice();
                 device.Inserted += DeviceAttachedHandler;
                 device.Removed += DeviceRemovedHandler;
@@ -77,13 +79,15 @@ namespace USB_PCLink {
         /// Starts reading reports from the device; each received report triggers the next read.
         /// </summary>
         public void Read_Device() {
+            reading = true;
             device.ReadReport(OnReport);
         }
 
         private void OnReport(HidReport report) {
-            // Reports that arrive before an Inserted event has set attached are dropped, yet the
-            // next read is also not queued, so reading stops until Read_Device is called again.
+            // Reports that arrive after a Removed event has cleared attached are dropped and the
+            // next read is not queued, so reading stops until Read_Device is called again.
             if (!attached) {
+                reading = false;
                 return;
             }
 
@@ -118,10 +122,13 @@ namespace USB_PCLink {
                 if (SendQueue.Count > 0) {
                     byte[] data = SendQueue.Dequeue();
                     SendCommand(data);
-                    // Reads stay blocking until a report's first byte equals the command byte of
-                    // the sent message or something arrives in RecieveQueue; data needs at least
-                    // two bytes.
+                    // Waits until a report's first byte equals the command byte of the sent message
+                    // or something arrives in RecieveQueue; data needs at least two bytes. While
+                    // Read_Device's reads run, they alone take the reports.
                     while (RecieveQueue.Count == 0) {
+                        if (reading) {
+                            continue;
+                        }
                         byte[] response = device.ReadReport().Data;
                         if((int)data[1] == (int)response[0]) {
                             break;
@@ -161,7 +168,7 @@ namespace USB_PCLink {
         }
 
         public void CloseDevice() {
-            device.CloseDevice();
+            device?.CloseDevice();
             connectedToDriver = false;
         }
 

@@ -97,10 +97,23 @@ namespace USB_PCLink {
             Assert.True(SpinWait.SpinUntil(() => manager.RecieveQueue.Count == 2, 5000));
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, manager.RecieveQueue.Dequeue());
             Assert.Equal(new byte[] { 5, 6, 7, 8 }, manager.RecieveQueue.Dequeue());
+
+            // While these reads run, a queued command's answer reaches RecieveQueue and releases the next.
+            manager.addSendQueue(new byte[] { 1, 0x10, 2, 3 });
+            manager.addSendQueue(new byte[] { 1, 0x20, 4, 5 });
+            AssertWritten(1, 0x10, 2, 3);
+            device.SendReport(0x10, 0, 0, 0);
+            AssertWritten(1, 0x20, 4, 5);
+            Assert.Equal(new byte[] { 0x10, 0, 0, 0 }, manager.RecieveQueue.Dequeue());
         }
 
         [Fact]
         public void CloseDevice_ClosesAndStopsSending() {
+            var unopened = new USB_PCLink_Manager();
+            Assert.False(unopened.OpenDevice());
+            unopened.CloseDevice();
+            unopened.Dispose();
+
             device.Insert();
             manager.OpenDevice();
             manager.CloseDevice();
