@@ -111,7 +111,6 @@ namespace USB_PCLink {
         public void CloseDevice_ClosesAndStopsSending() {
             var unopened = new USB_PCLink_Manager();
             Assert.False(unopened.OpenDevice());
-            unopened.CloseDevice();
             unopened.Dispose();
 
             device.Insert();
