@@ -130,7 +130,7 @@ namespace USB_PCLink {
                             continue;
                         }
                         byte[] response = device.ReadReport().Data;
-                        if((int)data[1] == (int)response[0]) {
+                        if(data[1] == response[0]) {
                             break;
                         }
                     }
