@@ -101,8 +101,6 @@ namespace USB_PCLink {
                     // bytes is still queued.
                     if(lastReport != report.Data || lastReport == null) { 
                     RecieveQueue.Enqueue(report.Data);
-                    for (int c = 0; c < report.Data.Length; c++) {
-                    }
                     lastReport = report.Data;
                     }
                 }
