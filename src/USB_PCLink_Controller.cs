@@ -21,12 +21,12 @@ namespace USB_PCLink {
         /// Only this constructor sets valid to true, so every constructed instance is valid
         /// whatever its bytes are.
         /// </summary>
-        public USB_PCLink_Controller(byte first, byte second, byte third, byte forth, byte fith) {
-            Start = first;
-            Command = second;
-            Lsb = third;
-            Msb = forth;
-            Checksum = fith;
+        public USB_PCLink_Controller(byte start, byte command, byte lsb, byte msb, byte checksum) {
+            Start = start;
+            Command = command;
+            Lsb = lsb;
+            Msb = msb;
+            Checksum = checksum;
 
             valid = true;
         }
